@@ -103,9 +103,7 @@ namespace WebServices.Tests
 
         private static void Setting(XElement appSettings, string key, string value)
         {
-            XElement setting = appSettings.Elements("add").SingleOrDefault(add => (string)add.Attribute("key") == key);
-            if (setting == null)
-                appSettings.Add(setting = new XElement("add", new XAttribute("key", key)));
+            XElement setting = appSettings.Elements("add").Single(add => (string)add.Attribute("key") == key);
             if (value == null)
                 setting.Remove();
             else

@@ -163,7 +163,7 @@ namespace MsatsStub
             if (missing != null)
                 return missing;
             if (service == "NMIDiscovery" && string.IsNullOrEmpty(query["deliveryPointIdentifier"])
-                && string.IsNullOrEmpty(query["meterSerialNumber"]) && !AddressFields.Any(name => !string.IsNullOrEmpty(query[name])))
+                && string.IsNullOrEmpty(query["meterSerialNumber"]) && AddressFields.All(name => string.IsNullOrEmpty(query[name])))
                 return "deliveryPointIdentifier, meterSerialNumber or an address field";
             return "";
         }
