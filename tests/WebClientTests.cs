@@ -35,6 +35,10 @@ namespace WebServices.Tests
             Assert.Equal("ProxyPort", Assert.Throws<ArgumentException>(() => client.DoMsatsLimits("1")).ParamName);
 
             client = Client();
+            client.Protocol = "";
+            Assert.Equal("Protocol", Assert.Throws<ArgumentException>(() => client.DoMsatsLimits("1")).ParamName);
+
+            client = Client();
             client.Participant = "";
             Assert.Equal("participant", Assert.Throws<ArgumentNullException>(() => client.DoMsatsLimits("1")).ParamName);
 

@@ -317,34 +317,34 @@ namespace WebServicesGet
 			{
 				if (appConfig == null)
 				{
-					appConfig = new AppConfig();
+					AppConfig config = new AppConfig();
 
 					// Validation order matters only for which error is reported first; the first
-					// missing required key stops loading and leaves appConfig half-populated but
-					// assigned.
-					appConfig.Accept = CheckNull("Accept");
-					appConfig.Host = CheckNull("Host");
-					appConfig.Participant = CheckNull("Participant");
-					appConfig.Protocol = CheckNull("Protocol");
+					// missing required key stops loading, and appConfig stays null until every
+					// check has passed.
+					config.Accept = CheckNull("Accept");
+					config.Host = CheckNull("Host");
+					config.Participant = CheckNull("Participant");
+					config.Protocol = CheckNull("Protocol");
 					// The comparison is case-sensitive, so "HTTPS" is rejected.
-					if (!appConfig.Protocol.Equals("http", StringComparison.CurrentCulture) && !appConfig.Protocol.Equals("https", StringComparison.CurrentCulture))
+					if (!config.Protocol.Equals("http", StringComparison.CurrentCulture) && !config.Protocol.Equals("https", StringComparison.CurrentCulture))
 						throw new FormatException("Protocol incorrect must be http or https");
 					// ProxyAddress is read raw with no trim or null check; null or empty passes
 					// straight through to the web client.
-					appConfig.ProxyAddress = ConfigurationManager.AppSettings["ProxyAddress"];
+					config.ProxyAddress = ConfigurationManager.AppSettings["ProxyAddress"];
 					// 8080 and 10000 apply only when the key is absent or empty.
-					appConfig.ProxyPort = CheckInt("ProxyPort", 8080);
-					appConfig.Timeout = CheckInt("Timeout", 10000);
-					appConfig.UserName = CheckNull("UserName");
-					appConfig.Password = CheckNull("Password");
-					appConfig.Plo = CheckNull("Plo");
-					appConfig.DoNmiDetail = CheckValues("DoNmiDetail");
-					appConfig.DoNmiDiscoveryDpid = CheckValues("DoNmiDiscoveryDpid");
-					appConfig.DoNmiDiscoveryMeterSerial = CheckValues("DoNmiDiscoveryMeterSerial");
-					appConfig.DoNmiDiscoveryAddress = CheckValues("DoNmiDiscoveryAddress");
-					appConfig.DoMsatsLimits = CheckValues("DoMsatsLimits");
-					appConfig.Console = CheckBool("Console");
-
+					config.ProxyPort = CheckInt("ProxyPort", 8080);
+					config.Timeout = CheckInt("Timeout", 10000);
+					config.UserName = CheckNull("UserName");
+					config.Password = CheckNull("Password");
+					config.Plo = CheckNull("Plo");
+					config.DoNmiDetail = CheckValues("DoNmiDetail");
+					config.DoNmiDiscoveryDpid = CheckValues("DoNmiDiscoveryDpid");
+					config.DoNmiDiscoveryMeterSerial = CheckValues("DoNmiDiscoveryMeterSerial");
+					config.DoNmiDiscoveryAddress = CheckValues("DoNmiDiscoveryAddress");
+					config.DoMsatsLimits = CheckValues("DoMsatsLimits");
+					config.Console = CheckBool("Console");
+					appConfig = config;
 				}
 				return appConfig;
 			}

@@ -184,14 +184,14 @@ namespace WebServicesPost
 
        private static object thisLock = new object();
        /// <summary>
-       /// Builds the configuration once under a lock. Any failed check throws out of this method
-       /// instead of returning ConfigurationOk false.
+       /// Builds the configuration under a lock until it succeeds once. Any failed check throws out
+       /// of this method instead of returning ConfigurationOk false.
        /// </summary>
        public static AppConfig GetConfig()
        {
            lock (thisLock)
            {
-               if (appConfig == null)
+               if (appConfig == null || !appConfig.ConfigurationOk)
                {
                    appConfig = new AppConfig();
                    // Stays false until every check below passes; it is set true only after the

@@ -640,7 +640,7 @@ namespace Pelrenor.Web.Client
         {
             // The protocol must be http or https, compared case-insensitively; the setter already
             // lower-cases it.
-            if (!(String.IsNullOrEmpty(protocol) || protocol.Equals("http", StringComparison.CurrentCultureIgnoreCase)
+            if (!(protocol.Equals("http", StringComparison.CurrentCultureIgnoreCase)
                                                 || protocol.Equals("https", StringComparison.CurrentCultureIgnoreCase)))
             {
                 throw (new ArgumentException("WebClient.Protocol incorrect must be http or https", "Protocol"));
