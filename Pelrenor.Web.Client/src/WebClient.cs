@@ -385,9 +385,9 @@ namespace Pelrenor.Web.Client
                 throw new ArgumentNullException("dataFileName", "DoNmiDetail dataFilename cannot be null or empty");
 
             Stream responseStream = null;
-            using (FileStream outputFileStream = File.OpenRead(dataFileName))
+            using (FileStream dataFileStream = File.OpenRead(dataFileName))
             {
-                responseStream = DoPost(outputFileStream, requestContentType);
+                responseStream = DoPost(dataFileStream, requestContentType);
             }
             return responseStream;
         }
@@ -439,9 +439,9 @@ namespace Pelrenor.Web.Client
                 throw new ArgumentNullException("dataFileName", "DoNmiDiscovery dataFileName cannot be null or empty");
             
             Stream responseStream = null;
-            using (FileStream outputFileStream = File.OpenRead(dataFileName))
+            using (FileStream dataFileStream = File.OpenRead(dataFileName))
             {
-                responseStream = DoPost(outputFileStream, requestContentType);
+                responseStream = DoPost(dataFileStream, requestContentType);
             }
             return responseStream;
         }

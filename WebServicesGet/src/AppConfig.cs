@@ -270,8 +270,8 @@ namespace WebServicesGet
 		private static bool CheckBool(string key)
 		{
 			bool value = false;
-			string numberAsString = ConfigurationManager.AppSettings[key];
-			if (!string.IsNullOrEmpty(numberAsString) && !bool.TryParse(numberAsString, out value))
+			string boolAsString = ConfigurationManager.AppSettings[key];
+			if (!string.IsNullOrEmpty(boolAsString) && !bool.TryParse(boolAsString, out value))
 			{
 				throw new FormatException(key + "  is not a valid boolean");
 			}

@@ -132,11 +132,11 @@ namespace WebServicesPost
            set { cycleInSec = value; }
        }
 
-       private bool cosole;
+       private bool console;
        public bool Console
        {
-           get { return cosole; }
-           set { cosole = value; }
+           get { return console; }
+           set { console = value; }
        }
 
        /// <summary>

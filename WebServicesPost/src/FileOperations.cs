@@ -149,16 +149,16 @@ namespace WebServicesPost
                     if (Path.GetExtension(fileFullPath).Equals(".zip", StringComparison.CurrentCultureIgnoreCase))
                         contentType = "application/zip";
 
-                    string zipFile;
+                    string replyFileName;
                     // The output extension follows the Accept setting, not the request type: any
                     // Accept containing "zip" gives .zip.
                     if (_config.Accept.ToLower(CultureInfo.CurrentCulture).Contains("zip"))
                     {
-                        zipFile = System.IO.Path.Combine(_config.Plo, System.IO.Path.GetFileNameWithoutExtension(fileFullPath) + NewId() + ".zip");
+                        replyFileName = System.IO.Path.Combine(_config.Plo, System.IO.Path.GetFileNameWithoutExtension(fileFullPath) + NewId() + ".zip");
                     }
                     else
                     {
-                        zipFile = System.IO.Path.Combine(_config.Plo, System.IO.Path.GetFileNameWithoutExtension(fileFullPath) + NewId() + ".xml");
+                        replyFileName = System.IO.Path.Combine(_config.Plo, System.IO.Path.GetFileNameWithoutExtension(fileFullPath) + NewId() + ".xml");
                     }
 
                     // Two resources have their own client calls. Every other resource posts the
@@ -166,21 +166,21 @@ namespace WebServicesPost
                     if (webClient.Resource.Equals("/msats/ws/NMIDiscovery/", StringComparison.CurrentCultureIgnoreCase))
                     {
                         using (Stream response = webClient.DoNmiDiscovery(fileFullPath, contentType))
-                            CreateFile(response, zipFile);
+                            CreateFile(response, replyFileName);
                     }
                     else
                     {
                         if (webClient.Resource.Equals("/msats/ws/NMIDetail/", StringComparison.CurrentCultureIgnoreCase))
                         {
                             using (Stream response = webClient.DoNmiDetail(fileFullPath, contentType))
-                                CreateFile(response, zipFile);
+                                CreateFile(response, replyFileName);
                         }
                         else
                         {
                             if (string.IsNullOrEmpty(fileFullPath)) throw new ArgumentNullException("dataFileName", "DoPost dataFilename cannot be null or empty");
                             using (Stream fs = File.OpenRead(fileFullPath))
                                 using (Stream response = webClient.DoPost(fs, contentType))
-                                CreateFile(response, zipFile);
+                                CreateFile(response, replyFileName);
                         }
                     }
                     // Reached only when no exception was thrown, so failed requests go to Error.
