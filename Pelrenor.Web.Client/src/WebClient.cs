@@ -295,9 +295,7 @@ namespace Pelrenor.Web.Client
                 {
                     using (StreamReader sr = new StreamReader(e.Response.GetResponseStream()))
                     {
-                        string responseText;
-                        responseText = sr.ReadToEnd();
-                        Error("- Response " + responseText);
+                        Error("- Response " + sr.ReadToEnd());
                     }
                 }
                 // The original WebException is rethrown after reporting, so callers still see the
@@ -384,12 +382,10 @@ namespace Pelrenor.Web.Client
             if (String.IsNullOrEmpty(dataFileName))
                 throw new ArgumentNullException("dataFileName", "DoNmiDetail dataFilename cannot be null or empty");
 
-            Stream responseStream = null;
             using (FileStream dataFileStream = File.OpenRead(dataFileName))
             {
-                responseStream = DoPost(dataFileStream, requestContentType);
+                return DoPost(dataFileStream, requestContentType);
             }
-            return responseStream;
         }
 
         /// <summary>
@@ -438,12 +434,10 @@ namespace Pelrenor.Web.Client
             if (String.IsNullOrEmpty(dataFileName))
                 throw new ArgumentNullException("dataFileName", "DoNmiDiscovery dataFileName cannot be null or empty");
             
-            Stream responseStream = null;
             using (FileStream dataFileStream = File.OpenRead(dataFileName))
             {
-                responseStream = DoPost(dataFileStream, requestContentType);
+                return DoPost(dataFileStream, requestContentType);
             }
-            return responseStream;
         }
 
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net.Mime;
 using System.Globalization;
-using System.Threading;
 using Pelrenor.Web.Client;
 
 namespace WebServicesPost
@@ -25,18 +24,11 @@ namespace WebServicesPost
             // wraps from 9999 back to 1.
             if (newid.Equals(oldId, StringComparison.CurrentCulture))
             {
-                bool gotLock = false;
-                try 
-                { 
-                    Monitor.Enter(locker, ref gotLock );
+                lock (locker)
+                {
                     id++;
                     if (id > 9999)
                         id = 1;
-                }
-                finally
-                {
-                    if (gotLock)
-                        Monitor.Exit(locker);
                 }
                 newid = String.Format(CultureInfo.CurrentCulture, "{0:yyyyMMddHHmmssfff}{1:0000}", DateTime.Now, id);
             }
@@ -126,7 +118,7 @@ namespace WebServicesPost
             Log.Error(message);
         }
 
-        static WebClient webClient = new WebClient(WebServicesPost.FileOperations.ErrorLog);
+        static WebClient webClient = new WebClient(ErrorLog);
         /// <summary>
         /// Process a .zip  or a .xml file 
         /// </summary>
